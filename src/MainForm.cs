@@ -244,7 +244,7 @@ namespace RasOnline
             set("respawnboost", kBoostSpawn.Checked ? "1" : "0");
             set("rocketspickup", kMisPick.Checked ? "1" : "0");
             set("bombspickup", kBombPick.Checked ? "1" : "0");
-            set("boostpickup", (kBoostSpawn.Checked || kBoostPick.Checked) ? "1" : "0");
+            set("boostpickup", kBoostPick.Checked ? "1" : "0");
             set("healthpickup", kHealth.Checked ? "1" : "0");
             set("repairpickup", kRepair.Checked ? "1" : "0");
             set("bombsinitial", "500"); set("bombsnext", "500");
