@@ -119,8 +119,7 @@ namespace RasOnline
 
         private void BuildUi()
         {
-            var x = MakeBtn("X", Width - 52, 16, 36, 30, () => Close());
-            Controls.Add(x);
+            Controls.Add(MakeBtn("X", Width - 52, 16, 36, 30, () => Close()));
             bJoinMode = MakeTab("JOIN GAME", 40, 108, () => ShowJoin());
             bHostMode = MakeTab("HOST GAME", 210, 108, () => ShowHost());
             Controls.Add(bHostMode);
