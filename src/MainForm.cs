@@ -279,7 +279,7 @@ namespace RasOnline
             string up = (s ?? "").Trim().ToUpperInvariant();
             var sb = new StringBuilder();
             foreach (char c in up)
-                if ((char.IsLetterOrDigit(c)) && c < 128) sb.Append(c);
+                if (char.IsLetterOrDigit(c) && c < 128) sb.Append(c);
             return sb.ToString();
         }
 
